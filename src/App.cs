@@ -25,7 +25,7 @@ public partial class App : Application
             session = new();
             client = new() { Timeout = TimeSpan.FromSeconds(65) }; client.DefaultRequestHeaders.UserAgent.ParseAdd("FendeDor/1.0");
             downloader = new(AppContext.BaseDirectory, null);
-            viewModel = new(new Providers.NvidiaProvider(client), downloader, session, new(AppContext.BaseDirectory,session.log), new(session.log), null);
+            viewModel = new(new Providers.NvidiaProvider(client), downloader, session, new Services.PackageExtractor(AppContext.BaseDirectory,session.log), new Services.DriverStoreRegistrar(session.log), null);
             MainWindow = new Views.MainWindow(viewModel);
             MainWindow.Show();
         }

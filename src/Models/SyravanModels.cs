@@ -23,7 +23,7 @@ public sealed record PayloadSharingResult(
 public sealed record InfRegistrationProgress(
     string RelativePath,
     InfRegistrationState State,
-    string? StoreInfPath,
+    string? StoreInfPath = null,
     string? PublishedName = null,
     bool ExistedBeforeRun = false,
     TimeSpan Elapsed = default,

@@ -45,10 +45,10 @@ public sealed class DeviceUpdateRow : INotifyPropertyChanged
     /// </summary>
     public string Status => Updating ? "적용 중..." : Result is { } result ? result.State switch
     {
-        DeviceUpdateState.Updated => "완료", DeviceUpdateState.RebootRequired => "재부팅",
-        DeviceUpdateState.AlreadyCurrent => "이미 적용", DeviceUpdateState.NoLongerApplicable => "재검색",
-        DeviceUpdateState.Cancelled => "취소", DeviceUpdateState.DeviceProblem => "장치 문제",
-        DeviceUpdateState.VerificationPending => "확인 필요", DeviceUpdateState.ConnectionPending => "연결 대기",
+        DeviceUpdateState.Installed => "완료", DeviceUpdateState.RebootRequired => "재부팅",
+        DeviceUpdateState.AlreadyCurrent => "이미 적용", DeviceUpdateState.RescanRequired => "재검색",
+        DeviceUpdateState.Cancelled => "취소", DeviceUpdateState.ApplicationRequiredButNotApplied => "장치 문제",
+        DeviceUpdateState.VerificationFailed => "확인 필요", DeviceUpdateState.ConnectionPending => "연결 대기",
         _ => "실패"
     } : Item.Availability switch
     {

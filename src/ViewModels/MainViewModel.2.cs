@@ -1206,7 +1206,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
                     connectionPending++;
                 }
                 // Cancelled, ConnectionPending and AlreadyCurrent do not count as failures.
-                if (result.State is not (DeviceUpdateState.Updated or DeviceUpdateState.RebootRequired
+                if (result.State is not (DeviceUpdateState.Installed or DeviceUpdateState.RebootRequired
                     or DeviceUpdateState.AlreadyCurrent or DeviceUpdateState.Cancelled or DeviceUpdateState.ConnectionPending))
                 {
                     failures++;
