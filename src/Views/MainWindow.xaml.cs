@@ -45,6 +45,7 @@ public partial class MainWindow : Window
 
     private async void onLoaded(object sender, RoutedEventArgs e)
     {
+        await viewModel.loadPackagesAsync();
     }
 
     private void onInfResultsLoaded(object sender, RoutedEventArgs e)
