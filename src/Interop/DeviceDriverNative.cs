@@ -173,14 +173,19 @@ internal sealed class DeviceDriverNative : IDeviceDriverBackend
         if (handle.IsInvalid) return null;
         using var key = RegistryKey.FromHandle(handle);
         if (key.GetValue("InfPath") is not string inf) return null;
-        ulong? version = key.GetValue("DriverVersion") is string versionText && Version.TryParse(versionText, out var parsed)
-            ? ((ulong)(ushort)parsed.Major << 48) | ((ulong)(ushort)parsed.Minor << 32) | ((ulong)(ushort)Math.Max(0, parsed.Build) << 16) | (ushort)Math.Max(0, parsed.Revision)
-            : null;
+        ulong? version = key.GetValue("DriverVersion") is string versionText && Version.TryParse(versionText, out var parsed) ? encodeVersion(parsed) : null;
         long? date = key.GetValue("DriverDateData") is byte[] { Length: 8 } raw ? BitConverter.ToInt64(raw)
             : key.GetValue("DriverDate") is string dateText && DateTime.TryParseExact(dateText, "M-d-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var day) ? day.ToFileTimeUtc()
             : null;
         return new DeviceDriverInfo(inf, key.GetValue("InfSection") as string ?? "", version, date);
     }
+
+    /// <summary>
+    /// Four 16-bit parts, as SetupAPI encodes DriverVersion: 32.0.15.6094 gives 0x0020_0000_000F_17CE.
+    /// </summary>
+    internal static ulong encodeVersion(Version version)
+        => ((ulong)(ushort)version.Major << 48) | ((ulong)(ushort)version.Minor << 32)
+           | ((ulong)(ushort)Math.Max(0, version.Build) << 16) | (ushort)Math.Max(0, version.Revision);
 
     /// <summary>
     /// Null when the device has no such property.
