@@ -114,12 +114,12 @@ public class DeviceTests
     public async Task RowOffersItsTargetOnlyUntilAResultSettlesIt()
     {
         using var folder = new TestFolder();
-        var (service, _) = await setupAsync(folder, gpu("GPU0", basicDisplay), gpu("GPU1", basicDisplay, present: false) with { ReinstallPending = true });
-        var rows = (await findAsync(service)).Devices.Select(item => new DeviceUpdateRow(item)).ToArray();
-        var row = rows.Single(row => row.IsPresent);
+        var (service, _) = await setupAsync(folder, gpu("GPU0", basicDisplay));
+        var item = Assert.Single((await findAsync(service)).Devices);
+        var row = new DeviceUpdateRow(item);
         var target = row.Target!;
         Assert.Equal("적용 가능", row.Status);
-        Assert.Null(rows.Single(row => !row.IsPresent).Target);
+        Assert.Null(new DeviceUpdateRow(item with { Device = item.Device with { IsPresent = false, ReinstallPending = true } }).Target);
 
         row.finish(new(target.DeviceInstanceId, target.PublishedInfName, DeviceUpdateState.Failed, false, basicDisplay, null, "실패"));
         Assert.Equal(("실패", target), (row.Status, row.Target));
