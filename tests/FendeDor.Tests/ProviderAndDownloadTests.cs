@@ -10,17 +10,22 @@ public class ProviderAndDownloadTests
     private const string gameReady = "576.52-desktop-win10-win11-64bit-international-dch-whql.exe";
     private const string studio = "576.52-desktop-win10-win11-64bit-international-nsd-dch-whql.exe";
 
-    private static void write(TestFolder folder, string name, int length)
-        => File.WriteAllBytes(folder.sub("server", name), Enumerable.Range(0, length).Select(index => (byte)(index * 7)).ToArray());
+    /// <summary>
+    /// The stand-in server over a folder holding the given driver files.
+    /// </summary>
+    private static NvidiaLookupServer serve(TestFolder folder, params (string Name, int Length)[] files)
+    {
+        Directory.CreateDirectory(folder.sub("server"));
+        foreach (var (name, length) in files)
+            File.WriteAllBytes(folder.sub("server", name), Enumerable.Range(0, length).Select(index => (byte)(index * 7)).ToArray());
+        return new NvidiaLookupServer(folder.sub("server"));
+    }
 
     [Fact]
     public async Task GameReadyAndStudioFilesGiveTwoPackages()
     {
         using var folder = new TestFolder();
-        Directory.CreateDirectory(folder.sub("server"));
-        write(folder, gameReady, 1000);
-        write(folder, studio, 2000);
-        using var server = new NvidiaLookupServer(folder.sub("server"));
+        using var server = serve(folder, (gameReady, 1000), (studio, 2000));
         using var client = new HttpClient();
 
         var result = await new NvidiaProvider(client, server.LookupAddress).FindPackagesAsync(CancellationToken.None);
@@ -40,9 +45,7 @@ public class ProviderAndDownloadTests
     public async Task OneKindMissingGivesAWarningAndEveryLookupFailingThrows()
     {
         using var folder = new TestFolder();
-        Directory.CreateDirectory(folder.sub("server"));
-        write(folder, gameReady, 1000);
-        using var server = new NvidiaLookupServer(folder.sub("server"));
+        using var server = serve(folder, (gameReady, 1000));
         using var client = new HttpClient();
 
         var result = await new NvidiaProvider(client, server.LookupAddress).FindPackagesAsync(CancellationToken.None);
@@ -56,9 +59,7 @@ public class ProviderAndDownloadTests
     public async Task DownloadSavesTheFileThenReusesIt()
     {
         using var folder = new TestFolder();
-        Directory.CreateDirectory(folder.sub("server"));
-        write(folder, gameReady, 3_500_000);
-        using var server = new NvidiaLookupServer(folder.sub("server"));
+        using var server = serve(folder, (gameReady, 3_500_000));
         using var downloader = new DriverDownloader(folder.sub("app"), null);
         var package = TestPackage.package() with { DownloadUri = new Uri(server.Address, "Windows/576.52/" + gameReady) };
         var progress = new Recorder<DriverDownloadProgress>();
@@ -81,9 +82,7 @@ public class ProviderAndDownloadTests
     public async Task CancelledDownloadLeavesNoFile()
     {
         using var folder = new TestFolder();
-        Directory.CreateDirectory(folder.sub("server"));
-        write(folder, gameReady, 8_000_000);
-        using var server = new NvidiaLookupServer(folder.sub("server"));
+        using var server = serve(folder, (gameReady, 8_000_000));
         using var downloader = new DriverDownloader(folder.sub("app"), null);
         using var cancel = new CancellationTokenSource();
         var package = TestPackage.package() with { DownloadUri = new Uri(server.Address, "Windows/576.52/" + gameReady) };
