@@ -56,6 +56,7 @@ public sealed class DriverStoreRegistrar : IDriverStoreRegistrar
     {
         var items = extraction.InfPaths.Select(path => new InfRegistrationProgress(path, InfRegistrationState.Pending)).ToArray();
         var beforeRun = storeInfPaths(CancellationToken.None);
+        var known = new Dictionary<string, string>(beforeRun, StringComparer.OrdinalIgnoreCase);
         var cancelled = false;
         for (var index = 0; index < items.Length; index++)
         {
@@ -67,12 +68,15 @@ public sealed class DriverStoreRegistrar : IDriverStoreRegistrar
             }
             var path = items[index].RelativePath;
             progress.Report(items[index] = items[index] with { State = InfRegistrationState.Registering });
-            progress.Report(items[index] = register(extraction, path, beforeRun));
+            progress.Report(items[index] = register(extraction, path, beforeRun, known));
         }
         return new DriverRegistrationResult(items, cancelled);
     });
 
-    private InfRegistrationProgress register(PackageExtractionResult extraction, string path, IReadOnlyDictionary<string, string> beforeRun)
+    /// <summary>
+    /// known holds the store's packages before the run plus those this run staged.
+    /// </summary>
+    private InfRegistrationProgress register(PackageExtractionResult extraction, string path, IReadOnlyDictionary<string, string> beforeRun, Dictionary<string, string> known)
     {
         var timer = Stopwatch.StartNew();
         var inf = Path.Combine(extraction.DirectoryPath, path);
@@ -80,14 +84,14 @@ public sealed class DriverStoreRegistrar : IDriverStoreRegistrar
         {
             // A package staged earlier in this run (the same INF twice) is Reused without having
             // existed before the run.
-            var existing = findInstalled(storeInfPaths(CancellationToken.None), inf);
+            var existing = findInstalled(known, inf);
             string published, storeInfPath;
             var state = InfRegistrationState.Reused;
             if (existing is { } found) (published, storeInfPath) = (found.Key, found.Value);
             else
             {
                 published = store.stage(inf);
-                storeInfPath = store.getStoreInfPath(published);
+                known[published] = storeInfPath = store.getStoreInfPath(published);
                 state = InfRegistrationState.Registered;
             }
             log($"INF 등록 / {path} / {published} / {(state == InfRegistrationState.Registered ? "신규 등록" : "기존 패키지")} / {storeInfPath}");
