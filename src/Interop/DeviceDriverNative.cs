@@ -132,7 +132,7 @@ internal sealed class DeviceDriverNative : IDeviceDriverBackend
             var native = drivers.First(pair => ReferenceEquals(pair.Candidate, driver) || pair.Candidate == driver).Native;
             if (!Device.IsPresent)
             {
-                var flags = readProperty(set, ref data, spdrpConfigFlags) is { Length: >= 4 } bytes ? BitConverter.ToUInt32(bytes) : 0u;
+                var flags = configFlags(set, ref data);
                 var value = BitConverter.GetBytes(flags | configflagReinstall);
                 var marked = SetupDiSetDeviceRegistryPropertyW(set, ref data, spdrpConfigFlags, value, (uint)value.Length);
                 return new(marked, false, marked ? 0 : Marshal.GetLastWin32Error(), true);
@@ -157,7 +157,7 @@ internal sealed class DeviceDriverNative : IDeviceDriverBackend
         if (!SetupDiGetDeviceInstanceIdW(set, ref data, buffer, (uint)buffer.Length, out var length)) throw new Win32Exception(Marshal.GetLastWin32Error());
         var instanceId = new string(buffer, 0, (int)Math.Max(0, length - 1));
         var name = text(readProperty(set, ref data, spdrpFriendlyName)).FirstOrDefault() ?? text(readProperty(set, ref data, spdrpDeviceDesc)).FirstOrDefault() ?? instanceId;
-        var flags = readProperty(set, ref data, spdrpConfigFlags) is { Length: >= 4 } bytes ? BitConverter.ToUInt32(bytes) : 0u;
+        var flags = configFlags(set, ref data);
         var present = CM_Get_DevNode_Status(out var status, out var problem, data.DevInst, 0) == crSuccess;
         return new DeviceInformation(instanceId, name, data.ClassGuid, text(readProperty(set, ref data, spdrpHardwareId)), text(readProperty(set, ref data, spdrpCompatibleIds)),
             readDriver(set, ref data)!, present && (status & dnHasProblem) != 0 ? problem : null, present, (flags & configflagReinstall) != 0);
@@ -186,6 +186,12 @@ internal sealed class DeviceDriverNative : IDeviceDriverBackend
     internal static ulong encodeVersion(Version version)
         => ((ulong)(ushort)version.Major << 48) | ((ulong)(ushort)version.Minor << 32)
            | ((ulong)(ushort)Math.Max(0, version.Build) << 16) | (ushort)Math.Max(0, version.Revision);
+
+    /// <summary>
+    /// The device's CONFIGFLAG_* bits; 0 when none are stored.
+    /// </summary>
+    private static uint configFlags(DeviceInfoSet set, ref SpDevinfoData data)
+        => readProperty(set, ref data, spdrpConfigFlags) is { Length: >= 4 } bytes ? BitConverter.ToUInt32(bytes) : 0u;
 
     /// <summary>
     /// Null when the device has no such property.
