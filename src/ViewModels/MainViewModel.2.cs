@@ -258,7 +258,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         InfRegistrationView = view;
         session.LogLineAdded += onLogLineAdded;
         RefreshCommand = new AsyncCommand(loadPackagesAsync, () => !disposed && !IsBusy);
-        DownloadCommand = new AsyncCommand(downloadAsync, () => CanDownload);
+        DownloadCommand = new AsyncCommand(() => preparationTask = downloadAsync(), () => CanDownload);
         InstallPackageCommand = new AsyncParameterCommand(installPackageAsync, canInstallPackage);
         InstallSelectedInfsCommand = new AsyncParameterCommand(installSelectedInfsAsync, canInstallSelectedInfs);
         CancelCommand = new RelayCommand(cancelDownload, () => !disposed && (Downloading || Extracting || Registering) && activeDownload?.IsCancellationRequested == false);

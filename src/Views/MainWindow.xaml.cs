@@ -222,13 +222,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The first close attempt during extraction, registering or a device update is cancelled and
-    /// starts one stop. Further attempts while it runs are also cancelled but start no second stop.
-    /// Once stopped, closeAfterStop lets the next Close pass straight through.
+    /// The first close attempt during a download, extraction, registering or a device update is
+    /// cancelled and starts one stop. Further attempts while it runs are also cancelled but start
+    /// no second stop. Once stopped, closeAfterStop lets the next Close pass straight through.
     /// </summary>
     protected override async void OnClosing(CancelEventArgs e)
     {
-        if (!closeAfterStop && (viewModel.Extracting || viewModel.Registering || viewModel.DeviceBusy))
+        if (!closeAfterStop && (viewModel.Downloading || viewModel.Extracting || viewModel.Registering || viewModel.DeviceBusy))
         {
             // Keep the window open until the running work has stopped
             e.Cancel = true;
