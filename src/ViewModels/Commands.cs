@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Windows;
-using FendeDor.Views;
 using System.Windows.Input;
 using System.Threading.Tasks;
 
