@@ -183,8 +183,7 @@ public sealed class DeviceDriverService : IDeviceDriverService
             // Drops the "PCI\" prefix so each "&" segment can be tested. "CC_0300" (7 chars) and
             // "CC_030000" (9 chars) both pass when everything after "CC_" is hex, so any PCI base
             // class 03 counts.
-            var segments = id[4..].Split('&');
-            foreach (var segment in segments)
+            foreach (var segment in id[4..].Split('&'))
             {
                 if (segment.Length is not 7 and not 9 ||
                     !segment.StartsWith("CC_03", StringComparison.OrdinalIgnoreCase))

@@ -254,8 +254,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         this.extractor = extractor;
         this.registrar = registrar;
         this.session = session;
-        var view = new ListCollectionView(InfRegistrations) { Filter = matchesHardwareId };
-        InfRegistrationView = view;
+        InfRegistrationView = new ListCollectionView(InfRegistrations) { Filter = matchesHardwareId };
         session.LogLineAdded += onLogLineAdded;
         RefreshCommand = new AsyncCommand(loadPackagesAsync, () => !disposed && !IsBusy);
         DownloadCommand = new AsyncCommand(() => preparationTask = downloadAsync(), () => CanDownload);

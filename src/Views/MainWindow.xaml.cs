@@ -139,10 +139,10 @@ public partial class MainWindow : Window
 
         search.Items.Clear();
         var ids = row.HardwareIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var comps = row.CompatibleIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var compatibleIds = row.CompatibleIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         foreach (var id in ids) addSearch(id, search);
-        if (ids.Length != 0 && comps.Length != 0) search.Items.Add(new Separator());
-        foreach (var id in comps) addSearch(id, search);
+        if (ids.Length != 0 && compatibleIds.Length != 0) search.Items.Add(new Separator());
+        foreach (var id in compatibleIds) addSearch(id, search);
         search.IsEnabled = search.Items.Count != 0 && viewModel.CanChoosePackage;
     }
 
