@@ -14,10 +14,12 @@ public static class InfHardwareMatcher
     /// decorations, e.g. "NVIDIA_Devices" and "NVIDIA_Devices.NTamd64.10.0...16299". The set ignores
     /// case. IOException for a file that can't be read.
     /// </summary>
-    public static IReadOnlySet<string> readHardwareIds(string infPath)
+    public static IReadOnlySet<string> readHardwareIds(string infPath) => readHardwareIds(new InfFile(infPath));
+
+    internal static IReadOnlySet<string> readHardwareIds(InfFile inf)
     {
         var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var model in new InfFile(infPath).models()) ids.UnionWith(model.Ids);
+        foreach (var model in inf.models()) ids.UnionWith(model.Ids);
         return ids;
     }
 

@@ -25,7 +25,9 @@ internal sealed class InstalledInfResolver : IInstalledInfResolver
     {
         token.ThrowIfCancellationRequested();
         var storeInfPath = store.getStoreInfPath(publishedInfName);
-        return new(publishedInfName, storeInfPath, fingerprint(storeInfPath), InfHardwareMatcher.readHardwareIds(storeInfPath));
+        // Parsed once for both the catalog name and the IDs.
+        var inf = new InfFile(storeInfPath);
+        return new(publishedInfName, storeInfPath, fingerprint(storeInfPath, inf), InfHardwareMatcher.readHardwareIds(inf));
     }
 
     /// <summary>
@@ -33,11 +35,13 @@ internal sealed class InstalledInfResolver : IInstalledInfResolver
     /// [Version] section names (CatalogFile or a decorated CatalogFile.NTamd64). The store copy
     /// and the unpacked INF hold the same two files, so both give the same fingerprint.
     /// </summary>
-    internal static string fingerprint(string infPath)
+    internal static string fingerprint(string infPath) => fingerprint(infPath, new InfFile(infPath));
+
+    private static string fingerprint(string infPath, InfFile inf)
     {
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         hash.AppendData(File.ReadAllBytes(infPath));
-        var catalog = new InfFile(infPath).lines("Version")
+        var catalog = inf.lines("Version")
             .Where(line => line.Key.Equals("CatalogFile", StringComparison.OrdinalIgnoreCase) || line.Key.StartsWith("CatalogFile.", StringComparison.OrdinalIgnoreCase))
             .Select(line => line.Values.FirstOrDefault()).FirstOrDefault(name => !string.IsNullOrEmpty(name));
         if (catalog is not null)
